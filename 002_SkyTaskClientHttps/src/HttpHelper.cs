@@ -38,7 +38,7 @@ namespace SkyTaskClient.Https
         /// <param name="cookies">cookies</param>
         /// <returns></returns>
         [Obfuscation(Feature = "virtualization", Exclude = false)]
-        public static HttpWebResponse PostHttpResponse(string url, int? timeout, IDictionary<string, string> parameters, string userAgent, CookieCollection cookies)
+        public static HttpWebResponse PostHttpResponse(string url, int? timeout, IDictionary<string, string> parameters, string userAgent = null, CookieCollection cookies = null)
         {
             HttpWebResponse response = CreateHttpResponse(url, HttpType.POST, parameters, timeout, userAgent, Encoding.UTF8, cookies);
             return response;
