@@ -1,5 +1,6 @@
 using SkyTaskClient.Https.Models;
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -100,7 +101,7 @@ namespace SkyTaskClient.Https
 
                         Dictionary<string, object> task = objTask as Dictionary<string, object>;
 
-                        var list = (task["1"] as object[]).ToList();
+                        var list = (task["1"] as IEnumerable).Cast<object>().ToList();
 
 
                         Dictionary<string, object> taskInfo;
@@ -110,14 +111,14 @@ namespace SkyTaskClient.Https
                             taskInfos.Add(GetTaskInfo(taskInfo, 1));
                         }
 
-                        list = (task["2"] as object[]).ToList();
+                        list = (task["2"] as IEnumerable).Cast<object>().ToList();
                         foreach (var item in list)
                         {
                             taskInfo = item as Dictionary<string, object>;
                             taskInfos.Add(GetTaskInfo(taskInfo, 2));
                         }
 
-                        list = (task["3"] as object[]).ToList();
+                        list = (task["3"] as IEnumerable).Cast<object>().ToList();
 
                         foreach (var item in list)
                         {
@@ -125,7 +126,7 @@ namespace SkyTaskClient.Https
                             taskInfos.Add(GetTaskInfo(taskInfo, 3));
                         }
 
-                        list = (task["4"] as object[]).ToList();
+                        list = (task["4"] as IEnumerable).Cast<object>().ToList();
                         foreach (var item in list)
                         {
                             taskInfo = item as Dictionary<string, object>;
@@ -176,7 +177,7 @@ namespace SkyTaskClient.Https
                         var jtask = result.Data as Dictionary<string, object>;
 
                         var objTask = jtask["list"];
-                        var list = (objTask as object[]).ToList();
+                        var list = (objTask as IEnumerable).Cast<object>().ToList();
 
                         Dictionary<string, object> notice;
                         Notice info;
