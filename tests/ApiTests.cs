@@ -97,6 +97,7 @@ namespace SkyTaskClient.Https.Tests
             Assert.Equal(new[] { "101", "102" }, notices.Select(n => n.Eid));
             Assert.Equal("李四 给你发布了任务", notices[0].NicknameStr);
             Assert.Equal("周报", notices[0].Eventname);
+            Assert.Equal(new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(2082758399).ToLocalTime().ToString("yyyy-MM-dd"), notices[0].EndTimeStr);
         }
 
         [Fact]

@@ -21,10 +21,10 @@ namespace SkyTaskClient.Https.Models
         public int Status { get; set; }
 
         /// <summary>
-        /// Time is read as Unix seconds. long.Parse throws on a null or non-numeric value. For
+        /// End_time is read as Unix seconds. long.Parse throws on a null or non-numeric value. For
         /// example, 86400 gives the local date one day after the epoch.
         /// </summary>
-        public string EndTimeStr { get { return TimeZone.CurrentTimeZone.ToLocalTime(new DateTime(1970, 1, 1)).AddSeconds(long.Parse(this.Time)).ToString("yyyy-MM-dd"); } }
+        public string EndTimeStr { get { return TimeZone.CurrentTimeZone.ToLocalTime(new DateTime(1970, 1, 1)).AddSeconds(long.Parse(this.End_time)).ToString("yyyy-MM-dd"); } }
 
         /// <summary>
         /// Display text that appends a fixed phrase to the nickname.
