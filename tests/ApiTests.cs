@@ -59,6 +59,7 @@ namespace SkyTaskClient.Https.Tests
             Assert.Equal(site + "avatar.png", user.Avatar);
             Assert.Equal(1, user.Cid);
             Assert.NotEmpty(user.Token);
+            Assert.Equal("李四", (await DataRepository.GetUserId("lisi", "6543&21+%=")).Nickname);
         }
 
         [Fact]
@@ -128,7 +129,7 @@ namespace SkyTaskClient.Https.Tests
                 response.GetResponseStream().CopyTo(body);
                 Assert.Equal(File.ReadAllBytes(Path.Combine(folder, "avatar.png")), body.ToArray());
             }
-            var login = new Dictionary<string, string> { { "username", "lisi" }, { "password", "654321" } };
+            var login = new Dictionary<string, string> { { "username", "lisi" }, { "password", "6543&21+%=" } };
 
             string json = await HttpHelper.Post(site + "api/login/login/", login, 5000, null, Encoding.UTF8, null);
 

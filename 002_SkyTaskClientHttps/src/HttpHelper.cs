@@ -175,8 +175,8 @@ namespace SkyTaskClient.Https
         private static string GeneratePostData(IDictionary<string, string> parameters)
         {
             StringBuilder buffer = new StringBuilder();
-            // A null or empty dictionary gives an empty body. Keys and values are joined as they
-            // are, with no URL encoding. For example {a:1, b:2} gives "a=1&b=2".
+            // A null or empty dictionary gives an empty body. Keys and values are URL-encoded and
+            // joined. For example {a:1, b:"x&y"} gives "a=1&b=x%26y".
             if (parameters != null && parameters.Count > 0)
             {
                 int index = 0;
@@ -184,11 +184,11 @@ namespace SkyTaskClient.Https
                 {
                     if (index > 0)
                     {
-                        buffer.AppendFormat("&{0}={1}", key, parameters[key]);
+                        buffer.AppendFormat("&{0}={1}", WebUtility.UrlEncode(key), WebUtility.UrlEncode(parameters[key]));
                     }
                     else
                     {
-                        buffer.AppendFormat("{0}={1}", key, parameters[key]);
+                        buffer.AppendFormat("{0}={1}", WebUtility.UrlEncode(key), WebUtility.UrlEncode(parameters[key]));
                     }
                     index++;
                 }
