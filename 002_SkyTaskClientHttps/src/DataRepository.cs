@@ -150,7 +150,6 @@ namespace SkyTaskClient.Https
             {
                 try
                 {
-                    status = "0";
                     List<Notice> noticeList = new List<Notice>();
                     DataResult result = new DataResult();
                     var dict = new Dictionary<string, string>();
