@@ -52,9 +52,10 @@ namespace SkyTaskClient.Https
             timeout = timeout == null ? DEFAULT_TIMEOUT : timeout.Value;
             HttpWebRequest request = CreateHttpWebRequest(url, timeout, userAgent, requestEncoding, cookies);
             request.Method = httpType.ToString();
-            // failCount is static and shared by every call. It is checked before sending: after
-            // four failed attempts in a row, the fifth call resets the count and throws with the
-            // last stored message instead of sending.
+            // failCount is kept per thread, so a request's retries on its thread are not counted
+            // with another's. It is checked before sending: after four failed attempts in a row,
+            // the fifth call resets the count and throws with the last stored message instead of
+            // sending.
             if (failCount > 3)
             {
                 // The counter is reset before throwing, so the next request starts with a fresh
@@ -246,8 +247,10 @@ namespace SkyTaskClient.Https
         private const int DEFAULT_TIMEOUT = 5000;
         private static readonly string DefaultUserAgent = "Mozilla/4.0 (compatible; MSIE 6.0; Windows NT 5.2; SV1; .NET CLR 1.1.4322; .NET CLR 2.0.50727)";
         //错误次数
+        [ThreadStatic]
         private static int failCount = 0;
         //错误信息
+        [ThreadStatic]
         private static string exceptionStr = "请求服务器超时!";
     }
 
