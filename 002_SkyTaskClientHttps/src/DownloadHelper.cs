@@ -46,6 +46,7 @@ namespace SkyTaskClient.Https
 
         private void client_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
+            ((WebClient)sender).Dispose();
             if (e.Error != null)
             {
                 return;//下载失败
