@@ -29,9 +29,9 @@ namespace SkyTaskClient.Https
                     dict.Add("username", userName);
                     dict.Add("password", password);
                     HttpWebResponse response = HttpHelper.PostHttpResponse(WebUrl + "login/login/", null, dict);
-                    using (StreamReader strea = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
+                    using (StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
                     {
-                        string strResult = strea.ReadToEnd();
+                        string strResult = reader.ReadToEnd();
 
                         try
                         {
@@ -78,9 +78,9 @@ namespace SkyTaskClient.Https
                     dict.Add("token", token);
                     dict.Add("time", time);
                     HttpWebResponse response = HttpHelper.PostHttpResponse(WebUrl + "userevent/getTodayEvent", null, dict);
-                    using (StreamReader strea = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
+                    using (StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
                     {
-                        string strResult = strea.ReadToEnd();
+                        string strResult = reader.ReadToEnd();
 
                         try
                         {
@@ -156,9 +156,9 @@ namespace SkyTaskClient.Https
                     dict.Add("token", token);
                     dict.Add("status", status);
                     HttpWebResponse response = HttpHelper.PostHttpResponse(WebUrl + "user/getMsgList", null, dict);
-                    using (StreamReader strea = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
+                    using (StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
                     {
-                        string strResult = strea.ReadToEnd();
+                        string strResult = reader.ReadToEnd();
 
                         try
                         {
@@ -173,10 +173,10 @@ namespace SkyTaskClient.Https
                         {
                             return null;
                         }
-                        var jtask = result.Data as Dictionary<string, object>;
+                        var jmsg = result.Data as Dictionary<string, object>;
 
-                        var objTask = jtask["list"];
-                        var list = (objTask as IEnumerable).Cast<object>().ToList();
+                        var objMsg = jmsg["list"];
+                        var list = (objMsg as IEnumerable).Cast<object>().ToList();
 
                         Dictionary<string, object> notice;
                         Notice info;
@@ -217,9 +217,9 @@ namespace SkyTaskClient.Https
                     dict.Add("token", token);
                     dict.Add("eid", eid);
                     HttpWebResponse response = HttpHelper.PostHttpResponse(WebUrl + "user/readMsg", null, dict);
-                    using (StreamReader strea = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
+                    using (StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
                     {
-                        string strResult = strea.ReadToEnd();
+                        string strResult = reader.ReadToEnd();
 
                         try
                         {
@@ -241,23 +241,23 @@ namespace SkyTaskClient.Https
             });
         }
 
-        public static TaskInfo GetTaskInfo(Dictionary<string, object> tt, int level)
+        public static TaskInfo GetTaskInfo(Dictionary<string, object> taskInfo, int level)
         {
             return new TaskInfo()
             {
-                Beyond = tt["beyond"].ToString(),//累计超时次数
-                Eid = int.Parse(tt["eid"].ToString()),
-                End_task = long.Parse(tt["end_task"].ToString()),
-                End_time = long.Parse(tt["end_time"].ToString()),
-                Is_admin = int.Parse(tt["is_admin"].ToString()),
-                Is_edit = int.Parse(tt["is_edit"].ToString()),
+                Beyond = taskInfo["beyond"].ToString(),//累计超时次数
+                Eid = int.Parse(taskInfo["eid"].ToString()),
+                End_task = long.Parse(taskInfo["end_task"].ToString()),
+                End_time = long.Parse(taskInfo["end_time"].ToString()),
+                Is_admin = int.Parse(taskInfo["is_admin"].ToString()),
+                Is_edit = int.Parse(taskInfo["is_edit"].ToString()),
                 Level = level,
-                Name = tt["name"].ToString(),
-                Queue = int.Parse(tt["queue"].ToString()),
-                Start_task = long.Parse(tt["start_task"].ToString()),
-                Start_time = long.Parse(tt["start_time"].ToString()),
-                Status = int.Parse(tt["status"].ToString()),
-                Content = tt["content"].ToString(),
+                Name = taskInfo["name"].ToString(),
+                Queue = int.Parse(taskInfo["queue"].ToString()),
+                Start_task = long.Parse(taskInfo["start_task"].ToString()),
+                Start_time = long.Parse(taskInfo["start_time"].ToString()),
+                Status = int.Parse(taskInfo["status"].ToString()),
+                Content = taskInfo["content"].ToString(),
             };
         }
     }
