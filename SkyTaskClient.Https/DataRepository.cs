@@ -48,9 +48,7 @@ namespace SkyTaskClient.Https
                         }
                         var jobj = result.Data as Dictionary<string, object>;
 
-                        var obj = jobj["info"];
-
-                        Dictionary<string, object> userInfo = obj as Dictionary<string, object>;
+                        Dictionary<string, object> userInfo = jobj["info"] as Dictionary<string, object>;
                         user.Nickname = userInfo["nickname"].ToString();
                         user.Token = userInfo["token"].ToString();
                         user.Avatar = userInfo["avatar"].ToString();
@@ -97,9 +95,7 @@ namespace SkyTaskClient.Https
                         }
                         var jtask = result.Data as Dictionary<string, object>;
 
-                        var objTask = jtask["list"];
-
-                        Dictionary<string, object> task = objTask as Dictionary<string, object>;
+                        Dictionary<string, object> task = jtask["list"] as Dictionary<string, object>;
 
                         var list = (task["1"] as IEnumerable).Cast<object>().ToList();
 
@@ -175,8 +171,7 @@ namespace SkyTaskClient.Https
                         }
                         var jmsg = result.Data as Dictionary<string, object>;
 
-                        var objMsg = jmsg["list"];
-                        var list = (objMsg as IEnumerable).Cast<object>().ToList();
+                        var list = (jmsg["list"] as IEnumerable).Cast<object>().ToList();
 
                         Dictionary<string, object> notice;
                         Notice info;

@@ -24,8 +24,7 @@ namespace SkyTaskClient.Https
         [Obfuscation(Feature = "virtualization", Exclude = false)]
         public static HttpWebResponse GetHttpResponse(string url, int? timeout, string userAgent, CookieCollection cookies)
         {
-            HttpWebResponse response = CreateHttpResponse(url, HttpType.GET, null, timeout, userAgent, Encoding.UTF8, cookies);
-            return response;
+            return CreateHttpResponse(url, HttpType.GET, null, timeout, userAgent, Encoding.UTF8, cookies);
         }
 
         /// <summary>
@@ -40,8 +39,7 @@ namespace SkyTaskClient.Https
         [Obfuscation(Feature = "virtualization", Exclude = false)]
         public static HttpWebResponse PostHttpResponse(string url, int? timeout, IDictionary<string, string> parameters, string userAgent = null, CookieCollection cookies = null)
         {
-            HttpWebResponse response = CreateHttpResponse(url, HttpType.POST, parameters, timeout, userAgent, Encoding.UTF8, cookies);
-            return response;
+            return CreateHttpResponse(url, HttpType.POST, parameters, timeout, userAgent, Encoding.UTF8, cookies);
         }
 
         [Obfuscation(Feature = "virtualization", Exclude = false)]
@@ -232,11 +230,9 @@ namespace SkyTaskClient.Https
                 #endregion
 
                 HttpResponseMessage response = await httpclient.PostAsync(url, param);
-                HttpContent content = response.Content;
                 // The body is read whatever the status code is, so error pages come back as
                 // ordinary strings.
-                string retStr = await content.ReadAsStringAsync();
-                return retStr;
+                return await response.Content.ReadAsStringAsync();
             }
         }
         #endregion
