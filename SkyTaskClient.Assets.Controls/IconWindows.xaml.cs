@@ -42,7 +42,7 @@ namespace SkyTaskClient.Assets.Controls
             }
         }
 
-        private void Button_Click_1(object sender, RoutedEventArgs e)
+        private void btnView_Click(object sender, RoutedEventArgs e)
         {
             this.Visibility = Visibility.Collapsed;
             // Only receivers registered under the "ShowMsgListWindow" token get this. "1" here and
@@ -55,7 +55,7 @@ namespace SkyTaskClient.Assets.Controls
             this.Visibility = Visibility.Collapsed;
         }
 
-        private void Button_Click_2(object sender, RoutedEventArgs e)
+        private void btnAll_Click(object sender, RoutedEventArgs e)
         {
             this.Visibility = Visibility.Collapsed;
             Messenger.Default.Send<string>("0", "ShowMsgListWindow");
