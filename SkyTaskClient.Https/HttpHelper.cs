@@ -14,7 +14,7 @@ namespace SkyTaskClient.Https
     public class HttpHelper
     {
         /// <summary>
-        /// 通过get execuate http request
+        /// 通过GET执行HTTP请求
         /// </summary>
         /// <param name="url"></param>
         /// <param name="timeout"></param>
@@ -28,7 +28,7 @@ namespace SkyTaskClient.Https
         }
 
         /// <summary>
-        /// 通过post execuate http request
+        /// 通过POST执行HTTP请求
         /// </summary>
         /// <param name="url"></param>
         /// <param name="timeout"></param>
@@ -166,7 +166,7 @@ namespace SkyTaskClient.Https
         }
 
         /// <summary>
-        /// 生成Post deal with the param
+        /// 生成Post参数
         /// </summary>
         /// <param name="parameters"></param>
         /// <returns></returns>
